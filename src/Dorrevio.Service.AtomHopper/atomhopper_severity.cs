@@ -1,0 +1,10 @@
+namespace Dorrevio.Service.AtomHopper
+{
+    public enum AtomHopperFeedType
+    {
+        Identity,
+        Servers,
+        Nova,
+        Cms
+    }
+}
