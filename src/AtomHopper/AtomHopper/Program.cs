@@ -93,6 +93,7 @@ namespace Dorrevio.Service.AtomHopper
             try
             {
                 const string application = "atomhopper";
+                DorrevioLog.InitConsole(Level.Warn); // so that ParseOptions' messages reach stderr
                 ParseArguments(_args);
 
                 DorrevioLog.InitLog(DorrevioUtil.GetLogConfig(application));
