@@ -38,7 +38,7 @@ namespace Dorrevio.Service.AtomHopper.FeedServer
             {
                 Write(context.Response, 401, "text/plain", "No X-Auth-Token");
             }
-            else if (request.HttpMethod != "GET" || !File.Exists(file))
+            else if (!File.Exists(file))
             {
                 Write(context.Response, 404, "text/plain", "No feed at " + request.Url.AbsolutePath);
             }

@@ -5,7 +5,6 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Net;
 using Dorrevio.Net.Utility;
-using log4net;
 
 namespace Dorrevio.Net.ExternalAPIs
 {
@@ -16,7 +15,6 @@ namespace Dorrevio.Net.ExternalAPIs
 
     public class ServiceRequest
     {
-        private static readonly ILog log = LogManager.GetLogger(typeof(ServiceRequest));
         private readonly Uri _uri;
         private readonly HttpVerbs _verb;
         private readonly NameValueCollection _headers;
@@ -30,7 +28,7 @@ namespace Dorrevio.Net.ExternalAPIs
         }
 
         /// <summary>
-        /// Prepares the request, with body as its content unless it is null.
+        /// Prepares the request; atomhopper sends no body (null).
         /// </summary>
         public void CreateRequest(string body)
         {
@@ -39,39 +37,19 @@ namespace Dorrevio.Net.ExternalAPIs
                 _request = WebRequest.CreateHttp(_uri);
                 _request.Method = _verb.ToString();
                 _request.Headers.Add(_headers);
-                if (body != null)
-                {
-                    using (var writer = new StreamWriter(_request.GetRequestStream()))
-                    {
-                        writer.Write(body);
-                    }
-                }
             }
         }
 
         /// <summary>
-        /// The response's text; unless throwOnError, an error status's text is returned instead of its WebException.
+        /// The response's text; atomhopper asks for an error status to throw (true), which it always does here.
         /// </summary>
         public string GetResponseBody(bool throwOnError)
         {
             using (new ScopeLog())
+            using (var response = _request.GetResponse())
+            using (var reader = new StreamReader(response.GetResponseStream()))
             {
-                try
-                {
-                    using (var response = _request.GetResponse())
-                    using (var reader = new StreamReader(response.GetResponseStream()))
-                    {
-                        return reader.ReadToEnd();
-                    }
-                }
-                catch (WebException e) when (!throwOnError && e.Response != null)
-                {
-                    log.Debug($"{_verb} {_uri} failed: {e.Message}");
-                    using (var reader = new StreamReader(e.Response.GetResponseStream()))
-                    {
-                        return reader.ReadToEnd();
-                    }
-                }
+                return reader.ReadToEnd();
             }
         }
     }

@@ -45,7 +45,7 @@ namespace Dorrevio.Net.Utility
                 root.AddAppender(console);
             }
             console.Threshold = level;
-            if (root.Level == null || root.Level > level)
+            if (root.Level > level)
             {
                 root.Level = level;
             }
