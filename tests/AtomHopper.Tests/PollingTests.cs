@@ -89,6 +89,39 @@ namespace Dorrevio.Service.AtomHopper.Tests
         }
 
         [Fact]
+        public void AFailedUpdateKeepsTheMarkerSoTheEventsComeAgain()
+        {
+            using (var server = new FeedServer(AtomHopperProcess.Feeds))
+            using (var atomHopper = new AtomHopperProcess())
+            {
+                var config = server.Config(atomHopper);
+                var store = atomHopper.ReadStore();
+                var tokens = store["IdentityTokens"];
+                var servers = store["Servers"];
+                store["IdentityTokens"] = null;
+                store["Servers"] = null;
+                File.WriteAllText(atomHopper.Store, store.ToString());
+                atomHopper.Run("", "-c", config, "--force");
+
+                Assert.Contains("Error processing Identity events", atomHopper.Errors);
+                Assert.Contains("Error processing Server event", atomHopper.Errors);
+                Assert.Equal("urn:uuid:9d4c8f21-cms-0004", Marker(atomHopper, "Cms1-Marker.txt"));
+                Assert.False(File.Exists(Path.Combine(atomHopper.DataFolder, "Identity1-Marker.txt")));
+                Assert.False(File.Exists(Path.Combine(atomHopper.DataFolder, "Servers1-Marker.txt")));
+
+                store = atomHopper.ReadStore();
+                store["IdentityTokens"] = tokens;
+                store["Servers"] = servers;
+                File.WriteAllText(atomHopper.Store, store.ToString());
+                atomHopper.Run("", "-c", config, "--force");
+
+                Assert.Equal(0, atomHopper.ExitCode);
+                atomHopper.AssertSampleEventsApplied();
+                Assert.Equal("urn:uuid:5c2b9e70-servers-0003", Marker(atomHopper, "Servers1-Marker.txt"));
+            }
+        }
+
+        [Fact]
         public void SavedFeedPagesHaveEveryResourceIdRedacted()
         {
             using (var server = new FeedServer(AtomHopperProcess.Feeds))

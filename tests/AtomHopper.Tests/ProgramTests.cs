@@ -52,6 +52,34 @@ namespace Dorrevio.Service.AtomHopper.Tests
         }
 
         [Fact]
+        public void IncompleteEntriesAreReportedAndTheRestApplied()
+        {
+            using (var atomHopper = new AtomHopperProcess())
+            {
+                var feeds = Directory.CreateDirectory(Path.Combine(atomHopper.Home, "feeds")).FullName;
+                var entries = new Dictionary<string, string>
+                {
+                    { "identity", "<entry><id>urn:uuid:no-product</id><content type=\"application/xml\"><event id=\"no-product\" resourceId=\"1\" type=\"DELETE\"/></content></entry>" },
+                    { "servers", "<entry><id>urn:uuid:notice</id><content type=\"text\">maintenance notice</content></entry>"
+                        + "<entry><id>urn:uuid:no-ip</id><content type=\"application/xml\"><event id=\"no-ip\" resourceId=\"10003\" resourceName=\"legacy-mail\">"
+                        + "<product action=\"DESTROY\" resourceType=\"SLICE\" nextGenId=\"\" customerId=\"500300\"/></event></content></entry>" },
+                };
+                foreach (var feed in entries)
+                {
+                    var sample = File.ReadAllText(Path.Combine(AtomHopperProcess.Feeds, feed.Key + ".xml"));
+                    File.WriteAllText(Path.Combine(feeds, feed.Key + ".xml"), sample.Insert(sample.IndexOf("<entry>"), feed.Value));
+                }
+                File.Copy(Path.Combine(AtomHopperProcess.Feeds, "nova.xml"), Path.Combine(feeds, "nova.xml"));
+                File.Copy(Path.Combine(AtomHopperProcess.Feeds, "cms.xml"), Path.Combine(feeds, "cms.xml"));
+                atomHopper.Run("", "-c", AtomHopperProcess.Config, "-F", feeds, "--force");
+
+                Assert.Equal(0, atomHopper.ExitCode);
+                Assert.Contains("Servers RCE : An event occurred with no id:product attribute.", atomHopper.Errors);
+                atomHopper.AssertSampleEventsApplied();
+            }
+        }
+
+        [Fact]
         public void InteractiveRunsOnlyWhenTheUserSaysYes()
         {
             using (var atomHopper = new AtomHopperProcess())

@@ -176,10 +176,13 @@ namespace Dorrevio.Service.AtomHopper.IdentityXmlDoc
                 for (XmlNode eventNode = this.GetFirstEventTag(); eventNode != null; eventNode = this.GetNextEventTag())
                 {
                     DorrevioLog.Trace(log, $"Traversing {++TotalEntriesTraversed} entry from server feed");
-                    ResourceChangeEvent rce = new ServersRCE(eventNode["event"].OuterXml);
-                    if (rce.EventType == "DELETE" || rce.EventType == "MIGRATE")
+                    if (eventNode["event"] != null)
                     {
-                        rceList.Add(rce);
+                        ResourceChangeEvent rce = new ServersRCE(eventNode["event"].OuterXml);
+                        if (rce.EventType == "DELETE" || rce.EventType == "MIGRATE")
+                        {
+                            rceList.Add(rce);
+                        }
                     }
                 }
                 return rceList;

@@ -63,8 +63,9 @@ namespace Dorrevio.Service.AtomHopper.IdentityXmlDoc
                     EventType = "MIGRATE";
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                DorrevioException.LogException("Servers RCE : An event occurred with no id:product attribute.", "EventTag : " + eventTag, Dorrevio.Net.Utility.ERROR_CODE.XML_PARSING_ERROR, ERROR_SEVERITY.Error, ex);
             }
         }
     }

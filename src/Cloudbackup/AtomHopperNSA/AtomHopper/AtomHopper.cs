@@ -39,6 +39,8 @@ namespace Dorrevio.Service.AtomHopper
         private Dictionary<string, string> serverFeedMarkers;
         private Dictionary<string, string> novaFeedMarkers;
         private Dictionary<string, string> cmsFeedMarkers;
+        // markers of the pages polled last, saved only once their events are applied
+        private readonly List<Tuple<string, string, int>> _fetchedMarkers = new List<Tuple<string, string, int>>();
         private string _feederAuthToken = "";
         private static string _mDirPathForFeeds;
         private static string _mAppDataPath;
@@ -216,8 +218,10 @@ namespace Dorrevio.Service.AtomHopper
                             DorrevioException.LogException("Process CMS Event error ",
                                 $"CMS Event CloudAccountId: {evt.CloudAccountId}",
                                 ERROR_CODE.ERROR_INTERNAL_SERVER_CONTCT_DORREVIO_SUPPORT, ERROR_SEVERITY.High, e);
+                            _fetchedMarkers.Clear();
                         }
                     }
+                    SaveFetchedMarkers();
                 }
                 catch (Exception e)
                 {
@@ -261,7 +265,7 @@ namespace Dorrevio.Service.AtomHopper
                         var eventTypeName = evt.EventType;
                         var isUnexpectedResourceType = true;
 
-                        switch (evt.ResourceType.ToUpperInvariant())
+                        switch (evt.ResourceType?.ToUpperInvariant())
                         {
                             case "TOKEN":
                                 message = $"Invalidating identity token for {eventTypeName} event {eventId}";
@@ -304,6 +308,7 @@ namespace Dorrevio.Service.AtomHopper
                             log.Warn($"{counter} {message}");
                         }
                     }
+                    SaveFetchedMarkers();
                 }
                 catch (Exception e)
                 {
@@ -373,6 +378,7 @@ namespace Dorrevio.Service.AtomHopper
                                 DorrevioException.LogException(
                                     $"AtomHopperNSA | Error processing Server event: { evt.EventId}",
                                     ERROR_CODE.ERROR_SQL, ERROR_SEVERITY.High,e);
+                                _fetchedMarkers.Clear();
                             }
                             
                         }
@@ -387,6 +393,7 @@ namespace Dorrevio.Service.AtomHopper
                             log.Warn($"{counter} {message}");
                         }
                     }
+                    SaveFetchedMarkers();
                 }
                 catch (Exception e)
                 {
@@ -438,6 +445,7 @@ namespace Dorrevio.Service.AtomHopper
                             }
                         }
                     }
+                    SaveFetchedMarkers();
                 }
                 catch (Exception e)
                 {
@@ -452,6 +460,7 @@ namespace Dorrevio.Service.AtomHopper
         {
             using (new ScopeLog())
             {
+                _fetchedMarkers.Clear();
                 var events = new List<ResourceChangeEvent>();
 
                 if (_mIsTestMode)
@@ -532,8 +541,8 @@ namespace Dorrevio.Service.AtomHopper
                                 break;
                             }
 
-                            SaveLastAtomEntryInFeed(feedContentNode.LastMarkerFetched, feedType.ToString(),
-                                feedPointCounter);
+                            _fetchedMarkers.Add(Tuple.Create(feedContentNode.LastMarkerFetched, feedType.ToString(),
+                                feedPointCounter));
                             LogFeed(feedContentNode, feedType);
                             totalTraversedEntries += feedContentNode.TotalEntriesTraversed;
                             log.Debug(
@@ -636,6 +645,14 @@ namespace Dorrevio.Service.AtomHopper
                 }
 
                 log.Debug($"Saved last marker for " + feedType + " feed: " + lastMarker);
+            }
+        }
+
+        private void SaveFetchedMarkers()
+        {
+            foreach (var marker in _fetchedMarkers)
+            {
+                SaveLastAtomEntryInFeed(marker.Item1, marker.Item2, marker.Item3);
             }
         }
 
