@@ -475,9 +475,9 @@ namespace Dorrevio.Service.AtomHopper
                     feedPointCounter++;
                     var limit = 1000;
                     var queryParams = $"?direction=forward&limit={limit}";
-                    var disposition1 = ReadLastAtomEntrySaved(feedType.ToString(), feedPointCounter);
-                    if (!string.IsNullOrEmpty(disposition1))
-                        queryParams += "&marker=" + disposition1;
+                    var lastMarker = ReadLastAtomEntrySaved(feedType.ToString(), feedPointCounter);
+                    if (!string.IsNullOrEmpty(lastMarker))
+                        queryParams += "&marker=" + lastMarker;
                     queryParams += searchQueryParam;
                     feedEndpointUri += queryParams;
                     long totalTraversedEntries = 0;
@@ -660,16 +660,16 @@ namespace Dorrevio.Service.AtomHopper
         private string GetMarkerFile(string feedType, int feedPointNumber)
         {
             string markerFile;
-            string bFileName;
+            string markerFileName;
             if (_mMode == RunMode.DRYRUN)
             {
-                bFileName = feedType + "dry" + feedPointNumber + "-Marker.txt";
-                markerFile = Path.Combine(_mAppDataPath, bFileName);
+                markerFileName = feedType + "dry" + feedPointNumber + "-Marker.txt";
+                markerFile = Path.Combine(_mAppDataPath, markerFileName);
             }
             else
             {
-                bFileName = feedType + feedPointNumber + "-Marker.txt";
-                markerFile = Path.Combine(_mAppDataPath, bFileName);
+                markerFileName = feedType + feedPointNumber + "-Marker.txt";
+                markerFile = Path.Combine(_mAppDataPath, markerFileName);
             }
             return markerFile;
         }
