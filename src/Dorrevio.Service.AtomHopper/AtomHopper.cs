@@ -29,7 +29,7 @@ namespace Dorrevio.Service.AtomHopper
     public class AtomHopper
     {
         private static readonly ILog log = LogManager.GetLogger(typeof(AtomHopper));
-        private static readonly ILog feedlog = LogManager.GetLogger($"{typeof(AtomHopper)?.ToString()}.Feedlog");
+        private static readonly ILog feedlog = LogManager.GetLogger($"{typeof(AtomHopper)}.Feedlog");
 
         private IAgentManager _agentManager;
         private IAuthenticationManager _authenticationManager;
@@ -177,8 +177,8 @@ namespace Dorrevio.Service.AtomHopper
                             i++;
                             var counter = $"({i}/{cmsEvents.Count})";
                             var accountId = evt.CloudAccountId;
-                            var accountName = evt?.AccountName;
-                            var accountStatus = evt?.LegacyAccountStatus;
+                            var accountName = evt.AccountName;
+                            var accountStatus = evt.LegacyAccountStatus;
                             var isUnexpectedResourceType = true;
                             string message;
                             if (evt.ResourceType.ToUpperInvariant() == "ACCOUNT" &&
@@ -259,9 +259,9 @@ namespace Dorrevio.Service.AtomHopper
                         var counter = $"({i}/{identityEvents.Count})";
                         var message = "";
 
-                        var eventId = evt?.EventId;
-                        var domainName = evt?.ResourceName;
-                        var resourceId = evt?.ResourceId;
+                        var eventId = evt.EventId;
+                        var domainName = evt.ResourceName;
+                        var resourceId = evt.ResourceId;
                         var eventTypeName = evt.EventType;
                         var isUnexpectedResourceType = true;
 
@@ -345,10 +345,9 @@ namespace Dorrevio.Service.AtomHopper
                         i++;
                         var counter = $"({i}/{serverEvents.Count})";
                         string message;
-                        var displayName = evt?.ResourceName;
-                        var resourceId = evt?.ResourceId;
+                        var displayName = evt.ResourceName;
+                        var resourceId = evt.ResourceId;
                         var eventName = evt.EventType;
-                        var resourcetype = evt.ResourceType;
                         var isUnexpectedResourceType = true;
 
                         if (evt.ResourceType.ToUpperInvariant() == "SERVER")
@@ -428,8 +427,8 @@ namespace Dorrevio.Service.AtomHopper
                     {
                         i++;
                         var counter = $"({i}/{novaEvents.Count})";
-                        var displayName = evt?.ResourceName;
-                        var resourceId = evt?.ResourceId;
+                        var displayName = evt.ResourceName;
+                        var resourceId = evt.ResourceId;
                         var eventName = evt.EventType;
                         if (evt.ResourceType.ToUpperInvariant() == "SERVER")
                         {
@@ -509,7 +508,7 @@ namespace Dorrevio.Service.AtomHopper
                             DorrevioLog.Trace(log, $"Response from feed: {responseBody}");
 
                             ContentNode feedContentNode;
-                            if (feedType.ToString() == "Cms")
+                            if (feedType == AtomHopperFeedType.Cms)
                             {
                                 feedContentNode = new ContentNode(responseBody, "ns0:entry", "ns0:content", "atom:id", "");
                             }
@@ -546,7 +545,7 @@ namespace Dorrevio.Service.AtomHopper
                             LogFeed(feedContentNode, feedType);
                             totalTraversedEntries += feedContentNode.TotalEntriesTraversed;
                             log.Debug(
-                                $"Traversed {feedContentNode.TotalEntriesTraversed} feeds totaling {totalTraversedEntries} atom entries for {feedType.ToString()} feeds");
+                                $"Traversed {feedContentNode.TotalEntriesTraversed} feeds totaling {totalTraversedEntries} atom entries for {feedType} feeds");
 
                             var previousPageUri = GetNextPage(feedContentNode.XmlDocText);
                             if (feedContentNode.TotalEntriesTraversed < limit || totalTraversedEntries > 10000 ||
@@ -560,7 +559,7 @@ namespace Dorrevio.Service.AtomHopper
                         }
                         catch (Exception e) when (e.Unwrapped() is WebException we)
                         {
-                            var responseText = (e.Unwrapped() as WebException).Summary();
+                            var responseText = we.Summary();
 
                             log.Error($"Feed processing error: {e.Message} ({responseText})");
 
@@ -574,7 +573,7 @@ namespace Dorrevio.Service.AtomHopper
                         }
                     }
 
-                    log.Debug($"Fetched {events.Count} events out of {totalTraversedEntries} traversed entries for feed type : {feedType.ToString()}, feed point {feedEndpoint}");
+                    log.Debug($"Fetched {events.Count} events out of {totalTraversedEntries} traversed entries for feed type : {feedType}, feed point {feedEndpoint}");
                 }
 
                 return events;
@@ -592,8 +591,7 @@ namespace Dorrevio.Service.AtomHopper
                         {"X-Auth-Token", _feederAuthToken }
                     });
                 baseRequest.CreateRequest(null);
-                var responseBody = baseRequest.GetResponseBody(true);
-                return responseBody;
+                return baseRequest.GetResponseBody(true);
             }
         }
 
