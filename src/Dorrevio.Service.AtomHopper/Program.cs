@@ -106,8 +106,8 @@ namespace Dorrevio.Service.AtomHopper
 
                 string appDataPath = DorrevioUtil.GetAppDataFolder();
                 var atomHopper = new AtomHopper(new AgentManager(
-                    new MachineAgentDataAccess(), // Parameter 1: IMachineAgentDataAccess
-                    new AuthorizationManager(new AuthorizationDataAccess()) // Parameter 2: IAuthorizationManager
+                    new MachineAgentDataAccess(),
+                    new AuthorizationManager(new AuthorizationDataAccess())
                 ), new AuthenticationManager(),
                     new UserManager(new UserDataAccess()), _mDirPathForFeeds, appDataPath, _mMode);
                 atomHopper.RunService();

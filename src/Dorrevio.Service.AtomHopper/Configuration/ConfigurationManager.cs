@@ -37,7 +37,6 @@ namespace Dorrevio.Service.AtomHopper.Configuration
         {
             try
             {
-                var appSetting= YamlConfManager.GetScalarValue("appSetting", "SaveFeeds");
                 SaveFeeds = Convert.ToBoolean(YamlConfManager.GetScalarValue("appSetting", "SaveFeeds"));
                 IdentityFeedQueryParam = YamlConfManager.GetScalarValue("appSetting", "IdentityFeedQueryParam");
 
@@ -69,7 +68,7 @@ namespace Dorrevio.Service.AtomHopper.Configuration
             }
             catch (Exception ex)
             {
-                DorrevioException.LogException("AtomHopperNSAService configuration error", Dorrevio.Net.Utility.ERROR_CODE.ARGUMENT_ERROR, ERROR_SEVERITY.Critical, ex);
+                DorrevioException.LogException("AtomHopperNSAService configuration error", ERROR_CODE.ARGUMENT_ERROR, ERROR_SEVERITY.Critical, ex);
 
                 // crash and burn ... 
                 throw;

@@ -18,7 +18,7 @@ namespace Dorrevio.Service.AtomHopper.IdentityXmlDoc
                 }
                 catch (Exception ex)
                 {
-                    DorrevioException.LogException("An invalid XML document was passed to Event constructor.", Dorrevio.Net.Utility.ERROR_CODE.XML_PARSING_ERROR, ERROR_SEVERITY.Error, ex);
+                    DorrevioException.LogException("An invalid XML document was passed to Event constructor.", ERROR_CODE.XML_PARSING_ERROR, ERROR_SEVERITY.Error, ex);
                 }
 
                 XmlNode eventNode = xmlevent.FirstChild;
@@ -54,7 +54,7 @@ namespace Dorrevio.Service.AtomHopper.IdentityXmlDoc
                 }
                 catch (Exception ex)
                 {
-                    DorrevioException.LogException("CMS ACE : An event occurred with no id:product attribute.", "EventTag : " + eventTag, Dorrevio.Net.Utility.ERROR_CODE.XML_PARSING_ERROR, ERROR_SEVERITY.Error, ex);
+                    DorrevioException.LogException("CMS ACE : An event occurred with no id:product attribute.", "EventTag : " + eventTag, ERROR_CODE.XML_PARSING_ERROR, ERROR_SEVERITY.Error, ex);
                 }
 
             }

@@ -26,7 +26,7 @@ namespace Dorrevio.Service.AtomHopper.IdentityXmlDoc
             }
             catch (Exception ex)
             {
-                DorrevioException.LogException("Nova RCE : An event occurred with no id:product attribute.", "Event Doc : " + eventDoc, Dorrevio.Net.Utility.ERROR_CODE.XML_PARSING_ERROR, ERROR_SEVERITY.Error, ex);
+                DorrevioException.LogException("Nova RCE : An event occurred with no id:product attribute.", "Event Doc : " + eventDoc, ERROR_CODE.XML_PARSING_ERROR, ERROR_SEVERITY.Error, ex);
             }
         }
     }
