@@ -204,7 +204,7 @@ namespace Dorrevio.Service.AtomHopper
                             }
 
                             message = $"Unexpected status for account {accountId} ({accountStatus}), skipping";
-                            if (_mMode == RunMode.DRYRUN & isUnexpectedResourceType)
+                            if (_mMode == RunMode.DRYRUN && isUnexpectedResourceType)
                             {
                                 log.Warn($"{counter} (not) {message} (dry run)");
                             }
@@ -299,7 +299,7 @@ namespace Dorrevio.Service.AtomHopper
                         }
 
                         message = $"Unexpected resource for cloud account, resource type: {evt.ResourceType}, skipping";
-                        if (_mMode == RunMode.DRYRUN & isUnexpectedResourceType)
+                        if (_mMode == RunMode.DRYRUN && isUnexpectedResourceType)
                         {
                             log.Warn($"{counter} (not) {message} (dry run)");
                         }
@@ -383,7 +383,7 @@ namespace Dorrevio.Service.AtomHopper
                         }
 
                         message = $"Unexpected resource {evt.ResourceType} for cloud account, skipping";
-                        if (_mMode == RunMode.DRYRUN & isUnexpectedResourceType)
+                        if (_mMode == RunMode.DRYRUN && isUnexpectedResourceType)
                         {
                             log.Warn($"{counter} (not) {message} (dry run)");
                         }
@@ -654,7 +654,7 @@ namespace Dorrevio.Service.AtomHopper
             }
         }
 
-        #region Properties
+        #region Marker files
         private string GetMarkerFile(string feedType, int feedPointNumber)
         {
             string markerFile;
