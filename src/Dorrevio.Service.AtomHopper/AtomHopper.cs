@@ -164,7 +164,7 @@ namespace Dorrevio.Service.AtomHopper
                             cmsFeedMarkers.Add(feed, feed);
                     }
 
-                    log.Info($"Checking CMS feeds");
+                    log.Info("Checking CMS feeds");
                     var cmsEvents = PollFeeds(AtomHopperFeedType.Cms, feedEndpoints, cmsFeedMarkers);
 
                     log.Info($"Received {cmsEvents.Count} relevant events from CMS");
@@ -246,7 +246,7 @@ namespace Dorrevio.Service.AtomHopper
                             identityFeedMarkers.Add(feed, feed);
                     }
 
-                    log.Info($"Checking Identity feeds");
+                    log.Info("Checking Identity feeds");
                     var identityEvents = PollFeeds(AtomHopperFeedType.Identity, feedEndpoints, identityFeedMarkers,
                         _config.IdentityFeedQueryParam);
 
@@ -334,7 +334,7 @@ namespace Dorrevio.Service.AtomHopper
                             serverFeedMarkers.Add(feed, feed);
                     }
 
-                    log.Info($"Checking Servers feeds");
+                    log.Info("Checking Servers feeds");
                     var serverEvents = PollFeeds(AtomHopperFeedType.Servers, feedEndpoints, serverFeedMarkers);
 
                     log.Info($"Received {serverEvents.Count} relevant events from Cloud Servers");
@@ -417,7 +417,7 @@ namespace Dorrevio.Service.AtomHopper
                             novaFeedMarkers.Add(feed, feed);
                     }
 
-                    log.Info($"Checking Nova feeds");
+                    log.Info("Checking Nova feeds");
                     var novaEvents = PollFeeds(AtomHopperFeedType.Nova, feedEndpoints, novaFeedMarkers);
 
                     log.Info($"Received {novaEvents.Count} relevant events from Nova");
@@ -642,7 +642,7 @@ namespace Dorrevio.Service.AtomHopper
                     sw.Write(lastMarker);
                 }
 
-                log.Debug($"Saved last marker for " + feedType + " feed: " + lastMarker);
+                log.Debug("Saved last marker for " + feedType + " feed: " + lastMarker);
             }
         }
 
@@ -684,7 +684,7 @@ namespace Dorrevio.Service.AtomHopper
                     lastMarker = File.ReadAllText(markerFile);
                 }
 
-                log.Debug($"Fetched last marker for " + feedType + " feed: " + (lastMarker ?? "(none)"));
+                log.Debug("Fetched last marker for " + feedType + " feed: " + (lastMarker ?? "(none)"));
                 return lastMarker;
             }
         }

@@ -71,7 +71,7 @@ namespace Dorrevio.Service.AtomHopper
             }
             if (_mDebug)
             {
-                System.Console.WriteLine($"Feed files directory: {_mDirPathForFeeds} Config Name: {_mConfigName} Verbose: {_mVerbose} Debug: {_mDebug} Mode: {_mMode}");
+                Console.WriteLine($"Feed files directory: {_mDirPathForFeeds} Config Name: {_mConfigName} Verbose: {_mVerbose} Debug: {_mDebug} Mode: {_mMode}");
             }
         }
 
