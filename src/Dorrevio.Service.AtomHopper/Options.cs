@@ -1,4 +1,3 @@
-using System.Linq;
 using CommandLine;
 
 namespace Dorrevio.Service.AtomHopper

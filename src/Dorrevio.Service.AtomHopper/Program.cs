@@ -5,7 +5,6 @@ using System.Threading;
 using CommandLine;
 using log4net;
 using log4net.Core;
-using log4net.Util;
 using Dorrevio.Net.DataAccess;
 using Dorrevio.Net.DataAccess.Security.Authorization;
 using Dorrevio.Net.DataAccess.Users;
@@ -13,8 +12,6 @@ using Dorrevio.Net.Managers.Agent;
 using Dorrevio.Net.Managers.Authentication;
 using Dorrevio.Net.Managers.Authorization;
 using Dorrevio.Net.Managers.Users;
-using Dorrevio.Net.Models.Security.Authentication;
-using Dorrevio.Net.Settings;
 using Dorrevio.Net.Utility;
 
 namespace Dorrevio.Service.AtomHopper

@@ -1,11 +1,5 @@
 using System.Collections.Generic;
 using System.Xml;
-using Dorrevio.Net.DataAccess;
-using Dorrevio.Net.Models;
-using Dorrevio.Net.Settings;
-using Dorrevio.Net.Utility;
-using Dorrevio.Service.AtomHopper.NovaXmlDoc;
-using System.Xml.Serialization;
 
 namespace Dorrevio.Service.AtomHopper.IdentityXmlDoc
 {
