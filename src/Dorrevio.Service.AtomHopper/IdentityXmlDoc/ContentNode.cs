@@ -19,7 +19,7 @@ namespace Dorrevio.Service.AtomHopper.IdentityXmlDoc
 
         public XmlDocument xmlDoc;
 
-        private XmlNode entries;
+        private XmlNode currentEntry;
         private string entry;
         private string content;
         private string ns;
@@ -51,21 +51,21 @@ namespace Dorrevio.Service.AtomHopper.IdentityXmlDoc
         {
             if (string.IsNullOrEmpty(ns))
             {
-                entries = xmlDoc.FirstChild[entry];
+                currentEntry = xmlDoc.FirstChild[entry];
             }
             else
             {
-                entries = xmlDoc.FirstChild[entry, ns];
+                currentEntry = xmlDoc.FirstChild[entry, ns];
             }
 
             XmlNode node = null;
-            if ((entries != null) && (string.IsNullOrEmpty(ns)))
+            if ((currentEntry != null) && (string.IsNullOrEmpty(ns)))
             {
-                node = entries[content];
+                node = currentEntry[content];
             }
-            else if (entries != null)
+            else if (currentEntry != null)
             {
-                node = entries[content, ns];
+                node = currentEntry[content, ns];
             }
             SetLastMarker();
             return node;
@@ -74,13 +74,13 @@ namespace Dorrevio.Service.AtomHopper.IdentityXmlDoc
         public void SetLastMarker()
         {
             XmlNode node = null;
-            if ((entries != null) && (string.IsNullOrEmpty(ns)))
+            if ((currentEntry != null) && (string.IsNullOrEmpty(ns)))
             {
-                node = entries[id];
+                node = currentEntry[id];
             }
-            else if (entries != null)
+            else if (currentEntry != null)
             {
-                node = entries[id, ns];
+                node = currentEntry[id, ns];
             }
             if (node != null)
             {
@@ -100,17 +100,17 @@ namespace Dorrevio.Service.AtomHopper.IdentityXmlDoc
             using (new ScopeLog())
             {
                 // move to next entry
-                entries = entries.NextSibling;
+                currentEntry = currentEntry.NextSibling;
 
                 XmlNode node = null;
 
-                if ((entries != null) && (string.IsNullOrEmpty(ns)))
+                if ((currentEntry != null) && (string.IsNullOrEmpty(ns)))
                 {
-                    node = entries[content];
+                    node = currentEntry[content];
                 }
-                else if (entries != null)
+                else if (currentEntry != null)
                 {
-                    node = entries[content, ns];
+                    node = currentEntry[content, ns];
                 }
                 return node;
             }
